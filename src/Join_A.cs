@@ -295,5 +295,32 @@ namespace Join_A
             return Math.Abs(firstPoint.X - secondPoint.X) < tol && Math.Abs(firstPoint.Y - secondPoint.Y) < tol;
         }
 
+        // 得到曲线的外端点(与其它端点都不重合的端点)
+        private static List<Point3d> OutSidePoint(Editor ed, Database db, List<DBObject> entIds)
+        {
+            List<Point3d> endPoints = new List<Point3d>();
+            foreach (DBObject obj in entIds)
+            {
+                Curve curve = obj as Curve;
+                if (curve != null)
+                {
+                    endPoints.Add(curve.StartPoint);
+                    endPoints.Add(curve.EndPoint);
+                }
+            }
+            List<Point3d> outPoints = new List<Point3d>();
+            for (int i = 0; i < endPoints.Count; i++)
+            {
+                bool isShared = false;
+                for (int j = 0; j < endPoints.Count; j++)
+                {
+                    if (i != j && IsEqual(new Point2d(endPoints[i].X, endPoints[i].Y), new Point2d(endPoints[j].X, endPoints[j].Y), 1e-6))
+                        isShared = true;
+                }
+                if (!isShared) outPoints.Add(endPoints[i]);
+            }
+            return outPoints;
+        }
+
     }
 }
