@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
+using System.Reflection;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
@@ -39,13 +40,14 @@ public class JoinATests
     static Line[] BrokenCorner(double x = 0) => new[] { L(x, 0, x + 9, 0), L(x + 10, 1, x + 10, 10) };
 
     [Fact]
-    public void JA_ClosesABrokenCorner()
+    public void JA_ClosesABrokenCornerInTheExample()
     {
-        Line[] lines = BrokenCorner();
-        Open("1 2\n\nN\n", lines);
-        Plugin.box1();
-        AssertLine(lines[0], 0, 0, 10, 0);
-        AssertLine(lines[1], 10, 0, 10, 10);
+        StringWriter output = new StringWriter();
+        Console.SetOut(output);
+        Console.SetIn(new StringReader("JA\n1 2 3 4 5\n\nN\n"));
+        Assembly.Load("Example").EntryPoint.Invoke(null, new object[] { new[] { "drawing.txt" } });
+        Assert.EndsWith("1: (0, 0) - (10, 0)\n2: (10, 0) - (10, 10)\n3: (20, 0) - (30, 0)\n4: (30, 0) - (30, 10)\n5: (12, -10) - (12, 20)\n",
+            output.ToString());
     }
 
     [Fact]
