@@ -79,7 +79,7 @@ namespace Join_A
                         }
                         // Ends farther apart than twice the gap width are not a break. With width
                         // 3, only pairs closer than 6 are joined. An unmatched first point is
-                        // dropped and the search goes on, but once just two points remain the loop
+                        // dropped and the search goes on, but once two or fewer points remain the loop
                         // stops.
                         if (min > width * 2)
                         {
@@ -88,7 +88,7 @@ namespace Join_A
                                 PointCollection.RemoveAt(0);
                                 continue;
                             }
-                            else if (PointCollection.Count == 2) break;
+                            else break;
                         }
 
                         // The midpoint of the two ends is taken as the centre of the break.
@@ -111,10 +111,10 @@ namespace Join_A
                             foreach (var ObjectId in set.GetObjectIds())
                             {
                                 // Only Line entities can be handed to JoinBothLine; the cast
-                                // yields null for polylines, arcs and splines.
+                                // yields null for polylines, arcs and splines, and such a pair is left.
                                 lines.Add(trans.GetObject(ObjectId, OpenMode.ForWrite, true) as Line);
                             }
-                            JoinBothLine(lines[0], lines[1]);
+                            if (lines[0] != null && lines[1] != null) JoinBothLine(lines[0], lines[1]);
                         }
                         // Index is always at least 1, so removing it before position 0 keeps
                         // position 0 pointing at the same point.
@@ -131,8 +131,9 @@ namespace Join_A
         {
             Point3dCollection PointColl = new Point3dCollection();
             // ExtendBoth intersects the infinite extensions of both lines, so the meeting point
-            // may lie beyond either segment.
+            // may lie beyond either segment. Parallel or collinear lines have none and are left as they are.
             OneLine.IntersectWith(TwoLine, Intersect.ExtendBoth,  PointColl, 0L, 0L);
+            if (PointColl.Count == 0) return;
 
             // The end nearer to the intersection is moved onto it, so the far end of each line
             // stays where it was.

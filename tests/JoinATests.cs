@@ -16,14 +16,14 @@ public class JoinATests
         new Line(new Point3d(x1, y1, 0), new Point3d(x2, y2, 0)) { ColorIndex = colour };
 
     // Makes the active document as the example does: the lines in model space, the input a string.
-    static Editor Open(string input, params Line[] lines)
+    static Editor Open(string input, params Curve[] lines)
     {
         Database db = new Database();
         using (Transaction trans = db.TransactionManager.StartTransaction())
         {
             BlockTable bt = (BlockTable)trans.GetObject(db.BlockTableId, OpenMode.ForRead);
             BlockTableRecord btr = (BlockTableRecord)trans.GetObject(bt[BlockTableRecord.ModelSpace], OpenMode.ForWrite);
-            foreach (Line line in lines) btr.AppendEntity(line);
+            foreach (Curve curve in lines) btr.AppendEntity(curve);
             trans.Commit();
         }
         Application.DocumentManager.MdiActiveDocument = new Document(db, new StringReader(input));
@@ -35,6 +35,9 @@ public class JoinATests
         Assert.Equal(new Point3d(x1, y1, 0), line.StartPoint);
         Assert.Equal(new Point3d(x2, y2, 0), line.EndPoint);
     }
+
+    // An arc, as far as the crossing window sees it.
+    class Arc : Curve { }
 
     // A corner broken at (10,0): the gap between (9,0) and (10,1) is under 6.
     static Line[] BrokenCorner(double x = 0) => new[] { L(x, 0, x + 9, 0), L(x + 10, 1, x + 10, 10) };
@@ -129,5 +132,26 @@ public class JoinATests
         Plugin.box1();
         AssertLine(lines[0], 0, 0, 9, 0);
         AssertLine(lines[3], 20, 0, 29, 0);
+    }
+
+    [Fact]
+    public void JA_SkipsParallelLinesAndOtherCurvesAndGoesOn()
+    {
+        // A straight line broken at (9.5,0), a break between an arc and a line, then a broken corner.
+        Arc arc = new Arc { StartPoint = new Point3d(60, 0, 0), EndPoint = new Point3d(69, 0, 0) };
+        Line[] corner = BrokenCorner(40);
+        Open("1 2 3 4 5 6\n\nN\n", L(0, 0, 9, 0), L(10, 0, 20, 0), arc, L(70, 1, 70, 10), corner[0], corner[1]);
+        Plugin.box1();
+        AssertLine(corner[0], 40, 0, 50, 0);
+    }
+
+    [Fact]
+    public void JA_LeavesALoneFreeEndAlone()
+    {
+        // A closed triangle with a spur off one corner: the spur's end is the only free end.
+        Line spur = L(0, 0, -10, 0);
+        Open("1 2 3 4\n\nN\n", L(0, 0, 20, 0), L(20, 0, 20, 20), L(20, 20, 0, 0), spur, L(-11, -5, -11, 5));
+        Plugin.box1();
+        AssertLine(spur, 0, 0, -10, 0);
     }
 }
