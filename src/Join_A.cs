@@ -41,7 +41,7 @@ namespace Join_A
                     // white or ByLayer, matching the interactive selection filter.
                     SelectionFilter filter1 = new SelectionFilter(new TypedValue[]
                 {
-                    new TypedValue(0,"LWPOLYLINE,LINE,ARC,SPLINE" ),//K[0]多段线P[1]线段L[2]圆弧A[3]样条曲线（SPLINE)
+                    new TypedValue((int)DxfCode.Start,"LWPOLYLINE,LINE,ARC,SPLINE" ),//K[0]多段线P[1]线段L[2]圆弧A[3]样条曲线（SPLINE)
                     new TypedValue((int)DxfCode.Operator,"<OR"),//并集操作开始
                     new TypedValue(62,0),//颜色黑
                     new TypedValue(62,7),//颜色白
@@ -224,7 +224,7 @@ namespace Join_A
                 PSO.MessageForAdding = prompt;
                 SelectionFilter filter1 = new SelectionFilter(new TypedValue[]
                 {
-                    new TypedValue(0,"LWPOLYLINE,LINE,ARC,SPLINE" ),//K[0]多段线P[1]线段L[2]圆弧A[3]样条曲线（SPLINE)
+                    new TypedValue((int)DxfCode.Start,"LWPOLYLINE,LINE,ARC,SPLINE" ),//K[0]多段线P[1]线段L[2]圆弧A[3]样条曲线（SPLINE)
                     new TypedValue((int)DxfCode.Operator,"<OR"),//并集操作开始
                     new TypedValue(62,0),//颜色黑
                     new TypedValue(62,7),//颜色白
