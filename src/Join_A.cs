@@ -108,11 +108,11 @@ namespace Join_A
                             if (set.Count != 2)
                                 break;
                             List<Line> lines = new List<Line>();
-                            foreach (var ObjectId in set.GetObjectIds())
+                            foreach (var objectId in set.GetObjectIds())
                             {
                                 // Only Line entities can be handed to JoinBothLine; the cast
                                 // yields null for polylines, arcs and splines, and such a pair is left.
-                                lines.Add(trans.GetObject(ObjectId, OpenMode.ForWrite, true) as Line);
+                                lines.Add(trans.GetObject(objectId, OpenMode.ForWrite, true) as Line);
                             }
                             if (lines[0] != null && lines[1] != null) JoinBothLine(lines[0], lines[1]);
                         }
