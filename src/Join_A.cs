@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.Linq;
 
 using Autodesk.AutoCAD.Runtime;
 using Autodesk.AutoCAD.DatabaseServices;
@@ -68,7 +67,7 @@ namespace Join_A
                         double distance = 0.0;//计算两点之间的距离
                         double min = double.MaxValue;//记录两点之间的最近距离
                         int index = 0;//记录最近距离所在point下标位置
-                        for (int i = 1; i < PointCollection.Count(); i++)
+                        for (int i = 1; i < PointCollection.Count; i++)
                         {
                             distance = PointCollection[0].DistanceTo(PointCollection[i]);
                             if (distance < min)
