@@ -49,8 +49,6 @@ namespace Join_A
                 });
                     // A join needs at least two selected entities.
                     if (entIds.Count < 2) return;
-                    Vector3d moveVect = Point3d.Origin.GetVectorTo(Point3d.Origin);//获得2点之间的偏移矢量
-                    Matrix3d matrix = Matrix3d.Displacement(moveVect);//获得变换矩阵
                     double width = GetWidth();//多段线宽度
                     bool isCenter = firdyinput("\n是否将断点处连成直线");
 

@@ -46,19 +46,12 @@ namespace Autodesk.AutoCAD.Geometry
         public double X { get; }
         public double Y { get; }
         public double Z { get; }
-        public static Point3d Origin => new Point3d(0, 0, 0);
         public Vector3d GetVectorTo(Point3d point) => new Vector3d(point.X - X, point.Y - Y, point.Z - Z);
         public double DistanceTo(Point3d point)
         {
             Vector3d v = GetVectorTo(point);
             return Math.Sqrt(v.X * v.X + v.Y * v.Y + v.Z * v.Z);
         }
-    }
-
-    public struct Matrix3d
-    {
-        internal Vector3d Translation;
-        public static Matrix3d Displacement(Vector3d vector) => new Matrix3d { Translation = vector };
     }
 
     public class Point3dCollection : List<Point3d> { }
