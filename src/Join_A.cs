@@ -21,8 +21,8 @@ namespace Join_A
             Document acDoc = Autodesk.AutoCAD.ApplicationServices.
                 Application.DocumentManager.MdiActiveDocument;
             Editor ed = acDoc.Editor;
-            List<DBObject> entIds = new List<DBObject>();
-            if (PromptSelectEnts("\n请选择实线:", "LWPOLYLINE,LINE,ARC,SPLINE", ref entIds))//选一条直线
+            List<DBObject> ents = new List<DBObject>();
+            if (PromptSelectEnts("\n请选择实线:", "LWPOLYLINE,LINE,ARC,SPLINE", ref ents))//选一条直线
             {
 
                 using (Transaction trans = db.TransactionManager.StartTransaction())
@@ -48,11 +48,11 @@ namespace Join_A
                     new TypedValue((int)DxfCode.Operator,"OR>"),//并集操作结束
                 });
                     // A join needs at least two selected entities.
-                    if (entIds.Count < 2) return;
+                    if (ents.Count < 2) return;
                     double width = GetWidth();//多段线宽度
                     bool isCenter = firdyinput("\n是否将断点处连成直线");
 
-                    List<Point3d> PointCollection = OutSidePoint(ed, db, entIds);
+                    List<Point3d> PointCollection = OutSidePoint(ed, db, ents);
                     // Each pass pairs the first remaining end point with its nearest neighbour,
                     // then drops both, so every end point is used at most once.
                     do
@@ -207,7 +207,7 @@ namespace Join_A
             }
         }
         // 选择直线 包括预先选择
-        public static bool PromptSelectEnts(string prompt, string entTypeFilter, ref List<DBObject> entIds)
+        public static bool PromptSelectEnts(string prompt, string entTypeFilter, ref List<DBObject> ents)
         {
             Document doc = Autodesk.AutoCAD.ApplicationServices.Application.DocumentManager.MdiActiveDocument;
             Editor ed = doc.Editor;
@@ -239,12 +239,12 @@ namespace Join_A
                         {
                             //将选择的对象增加到动态数组中
                             DBObject EntObj = trans.GetObject(objectId, OpenMode.ForWrite);// 此时以写方式判断肯定没问题
-                            entIds.Add(EntObj);
+                            ents.Add(EntObj);
                         }
                         trans.Commit();
                     }
                     // The result is true only if at least one object was added.
-                    return (entIds.Count > 0);//如果选择对象集中有对象
+                    return (ents.Count > 0);//如果选择对象集中有对象
                 }
                 else return false;
             }
@@ -259,11 +259,11 @@ namespace Join_A
                         foreach (var objectId in PSR.Value.GetObjectIds())
                         {// 此时以写方式判断肯定没问题
                             DBObject EntObj = trans.GetObject(objectId, OpenMode.ForWrite);
-                            entIds.Add(EntObj);
+                            ents.Add(EntObj);
                         }
                         trans.Commit();
                     }
-                    return (entIds.Count > 0);
+                    return (ents.Count > 0);
                 }
                 else return false;
             }
@@ -294,10 +294,10 @@ namespace Join_A
         }
 
         // 得到曲线的外端点(与其它端点都不重合的端点)
-        private static List<Point3d> OutSidePoint(Editor ed, Database db, List<DBObject> entIds)
+        private static List<Point3d> OutSidePoint(Editor ed, Database db, List<DBObject> ents)
         {
             List<Point3d> endPoints = new List<Point3d>();
-            foreach (DBObject obj in entIds)
+            foreach (DBObject obj in ents)
             {
                 Curve curve = obj as Curve;
                 if (curve != null)
